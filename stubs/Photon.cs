@@ -19,7 +19,7 @@ namespace Photon.Realtime
         public int ActorNumber { get; }
         public string NickName { get; set; }
         public bool IsLocal { get; }
-        public string UserId { get; set; }
+        public string UserId { get; }
     }
 
     public sealed class Room

@@ -30,8 +30,6 @@ namespace UnityEngine
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
 
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-
-        public override string ToString() => $"({x:0.##}, {y:0.##})";
     }
 
     public struct Vector3
@@ -78,8 +76,6 @@ namespace UnityEngine
         public static Color white => new Color(1f, 1f, 1f);
 
         public static Color clear => new Color(0f, 0f, 0f, 0f);
-
-        public override string ToString() => $"RGBA({r:0.###}, {g:0.###}, {b:0.###}, {a:0.###})";
     }
 
     public struct Rect
