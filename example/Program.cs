@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using BepInEx.Bootstrap;
 using Photon.Pun;
 using Photon.Realtime;
@@ -53,8 +54,8 @@ LoadingUI.instance.gameObject.SetActive(false);
 Show("loading screen hidden");
 
 /// <summary>
-/// Steps a few frames, then prints the visible texts as a reader would see them, one line for the
-/// header and one for each player's row.
+/// Steps a few frames, then prints the visible texts as a reader would see them (tags gone, spaces
+/// collapsed), one line for the header and one for each player's row.
 /// </summary>
 static void Show(string step)
 {
@@ -77,7 +78,7 @@ static void Show(string step)
             lines.Add(new KeyValuePair<Transform, List<string>>(owner, new List<string>()));
         }
 
-        lines[lines.Count - 1].Value.Add(text.GetParsedText());
+        lines[lines.Count - 1].Value.Add(Regex.Replace(text.GetParsedText(), " +", " "));
     }
 
     Console.WriteLine($"-- {step}");
