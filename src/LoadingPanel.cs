@@ -20,7 +20,7 @@ namespace LoadingWidget
         private const float LobbyArmSeconds = 3f;
 
         private const float ActionArmSeconds = 3f;
-        private const float LoudnessScale = 5f;
+        internal const float LoudnessScale = 5f;
         private const float SmoothSpeed = 12f;
         private const float ClickFlashSeconds = 0.12f;
 

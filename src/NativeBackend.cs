@@ -17,7 +17,6 @@ namespace LoadingWidget
         /// The game has no roles but the host, so tiers 1 and 2 are never granted.
         /// </summary>
         private const int HostTier = 3;
-        private const float LoudnessScale = 5f;
         private const float TalkGrowth = 0.2f;
 
         /// <summary>
@@ -121,7 +120,7 @@ namespace LoadingWidget
                 return false;
             }
 
-            head.localScale = Vector3.one * (1f + TalkGrowth * Mathf.Clamp01(loudness * LoudnessScale));
+            head.localScale = Vector3.one * (1f + TalkGrowth * Mathf.Clamp01(loudness * LoadingPanel.LoudnessScale));
             return true;
         }
 
