@@ -398,7 +398,7 @@ namespace LoadingWidget
             // This is an exponential approach to the target. At 60 fps the step is 12/60 = 0.2, so
             // each frame closes 20% of the gap. Lerp clamps t at 1, so below 12 fps the meter
             // jumps straight to the target.
-            float step = Time.deltaTime * SmoothSpeed;
+            float step = Time.unscaledDeltaTime * SmoothSpeed;
 
             foreach (var p in players)
             {
@@ -465,7 +465,7 @@ namespace LoadingWidget
 
                     // The button takes two clicks. The first arms it for 3 s and the second,
                     // within that time, acts. An arm that has run out is cleared here.
-                    bool lobbyArmed = Time.time < lobbyArmedUntil;
+                    bool lobbyArmed = Time.unscaledTime < lobbyArmedUntil;
                     if (!lobbyArmed)
                     {
                         lobbyArmedUntil = 0f;
@@ -479,7 +479,7 @@ namespace LoadingWidget
                     {
                         if (!lobbyArmed)
                         {
-                            lobbyArmedUntil = Time.time + LobbyArmSeconds;
+                            lobbyArmedUntil = Time.unscaledTime + LobbyArmSeconds;
                         }
                         else
                         {
@@ -513,7 +513,7 @@ namespace LoadingWidget
                     }
                 }
 
-                if (!stillThere || Time.time >= actionArmedUntil)
+                if (!stillThere || Time.unscaledTime >= actionArmedUntil)
                 {
                     DisarmAction();
                 }
@@ -751,7 +751,7 @@ namespace LoadingWidget
         {
             armedActor = actor;
             armedIsBan = ban;
-            actionArmedUntil = Time.time + ActionArmSeconds;
+            actionArmedUntil = Time.unscaledTime + ActionArmSeconds;
         }
 
         private static void DoKick(Player p, PlayerAvatar avatar, bool ban)

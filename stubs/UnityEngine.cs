@@ -380,14 +380,12 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float deltaTime { get; private set; }
-        public static float time { get; private set; }
+        public static float unscaledDeltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
 
         internal static void Advance(float seconds)
         {
-            deltaTime = seconds;
-            time += seconds;
+            unscaledDeltaTime = seconds;
             unscaledTime += seconds;
         }
     }
