@@ -44,7 +44,7 @@ namespace LoadingWidget
         /// <summary>
         /// 352 + 210 + 10 = 572, 10 px past the end of the track.
         /// </summary>
-        private const float ColPercent = ColSlider + 210f + 10f;
+        private const float ColPercent = ColSlider + RowWidget.TrackW + 10f;
         private const float ColKick = 628f;
         private const float ColBan = 712f;
 
@@ -1630,7 +1630,7 @@ namespace LoadingWidget
             foreach (var icon in row.RoleIcons)
                 if (icon != null) icon.SetActive(false);
 
-            row.Head = Bridge.CreateHead(row.Rect, 24f);
+            row.Head = Bridge.CreateHead(row.Rect, HeadSize);
             if (row.Head != null)
             {
                 row.Head.anchorMax = row.Head.anchorMin = new Vector2(0f, 1f);
