@@ -439,7 +439,7 @@ namespace LoadingWidget
                 lastHeaderStuck = loadStuck;
                 string countColor = loadStuck ? "#F0736B" : "#FF8500";
                 string tail = loadStuck
-                    ? $"  <size={(int)FontSmall}><color={"#F0736B"}>STUCK</color></size>"
+                    ? $"  <size={(int)FontSmall}><color=#F0736B>STUCK</color></size>"
                     : "";
                 SetText(headerText, $"PLAYERS LOADED  <color={countColor}>{loadedCount}/{players.Length}</color>{tail}");
             }
@@ -1747,8 +1747,7 @@ namespace LoadingWidget
             GameObject go = Child(parent, "Btn_" + label, pos, size);
             TMP_Text tmp = MakeText(go, fontSize, TextAlignmentOptions.Midline);
 
-            TextButton b = new TextButton(go, tmp) { Label = label };
-            return b;
+            return new TextButton(go, tmp) { Label = label };
         }
 
         private static GameObject CenteredChild(GameObject parent, string name, Vector2 center, Vector2 size)
