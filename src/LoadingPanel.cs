@@ -823,18 +823,18 @@ namespace LoadingWidget
                 return ReloadReadyActors.Contains(actor) ? LoadState.Loaded : LoadState.Loading;
             }
 
-            ActorAvatars.TryGetValue(actor, out var ps);
-            bool avatarUp = SceneLoadedActors.Contains(actor) || ps != null;
+            ActorAvatars.TryGetValue(actor, out var avatar);
+            bool avatarUp = SceneLoadedActors.Contains(actor) || avatar != null;
             if (!avatarUp)
             {
                 return LoadState.Loading;
             }
 
-            if (outroInFlight && ps != null)
+            if (outroInFlight && avatar != null)
             {
                 try
                 {
-                    if (!AvatarOutroDone(ps))
+                    if (!AvatarOutroDone(avatar))
                         return LoadState.Loading;
                 }
                 catch
@@ -844,7 +844,7 @@ namespace LoadingWidget
 
             try
             {
-                if (ps != null && AvatarReady(ps))
+                if (avatar != null && AvatarReady(avatar))
                 {
                     return LoadState.Ready;
                 }
@@ -1238,19 +1238,19 @@ namespace LoadingWidget
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static bool SnapshotReloadReady()
         {
-            var ui = reloadSceneCache;
+            var scene = reloadSceneCache;
             // A destroyed cached ReloadScene compares equal to null under Unity's overloaded ==,
             // so it is searched for again.
-            if (ui == null)
+            if (scene == null)
             {
                 if (Time.unscaledTime < nextReloadSearchTime)
                 {
                     return false;
                 }
 
-                ui = FindObjectOfType<ReloadScene>();
-                reloadSceneCache = ui;
-                if (ui == null)
+                scene = FindObjectOfType<ReloadScene>();
+                reloadSceneCache = scene;
+                if (scene == null)
                 {
                     // FindObjectOfType scans the scene, so a failed search waits 0.25 s before
                     // trying again.
@@ -1259,7 +1259,7 @@ namespace LoadingWidget
                 }
             }
 
-            var ready = ui.PlayersReadyList;
+            var ready = scene.PlayersReadyList;
             if (ready == null)
             {
                 return false;
